@@ -87,5 +87,5 @@ def write(folder, axis):
         json.dump({"model": {"type": "BPE", "vocab": vocab}}, file)
 
 
-write(sys.argv[1], 1)
-write(os.path.join(sys.argv[1], "mfr-1-5"), 2)
+write(sys.argv[1], 0)
+write(os.path.join(sys.argv[1], "mfr-1-5"), 1)
