@@ -1,6 +1,7 @@
 // Test runner: runs each public static method of every class named *Tests on an STA thread and
 // ends with the passed and failed counts; the exit code is the number of failures.
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -10,6 +11,9 @@ static class Runner
     [STAThread]
     static int Main(string[] args)
     {
+        // The plug-in is used as the payload holds it, with its OCR runner beside it.
+        AppDomain.CurrentDomain.AssemblyResolve += (sender, e) => new AssemblyName(e.Name).Name == "FormulaPaste"
+            ? Assembly.LoadFrom(Path.Combine(HostTests.Out, "payload", "FormulaPaste.dll")) : null;
         int passed = 0, failed = 0;
         var tests = typeof(Runner).Assembly.GetTypes().Where(type => type.Name.EndsWith("Tests"))
             .SelectMany(type => type.GetMethods(BindingFlags.Public | BindingFlags.Static))

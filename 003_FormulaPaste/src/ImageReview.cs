@@ -775,6 +775,8 @@ namespace FormulaPaste {
             // Controls[0] is the layout panel, the only control the constructor adds to the form.
             // The casts below depend on the constructor's row order.
             TableLayoutPanel layout = (TableLayoutPanel)dialog.Controls[0];
+            // Mono's GetControlFromPosition sees only pinned cells, so the assigned positions are pinned first.
+            foreach (Control control in layout.Controls) layout.SetCellPosition(control, layout.GetPositionFromControl(control));
             Label hint = (Label)layout.GetControlFromPosition(0, 0);
             PictureBox picture = (PictureBox)layout.GetControlFromPosition(0, 1);
             Label label = (Label)layout.GetControlFromPosition(0, 2);
