@@ -32,8 +32,8 @@ public static class HostTests
         Directory.CreateDirectory(folder);
         foreach (string file in Directory.GetFiles(Path.Combine(Out, "solver")))
             File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
-        string output;
-        Assert.Equal(0, Run(Path.Combine(Out, "FormulaPaste-Setup.exe"), "--quiet --solver \"" + Path.Combine(folder, "Solver.exe") + "\"", out output), "setup exit code");
+        string log;
+        Assert.Equal(0, OcrTests.Setup("--quiet --solver \"" + Path.Combine(folder, "Solver.exe") + "\"", out log), "setup exit code");
         return folder;
     }
 

@@ -60,7 +60,7 @@ public static class OcrTests
         Assert.Equal(1, HostTests.Run(Runner, "\"" + image + "\" --fast", out output), "exit code with an unknown option");
     }
 
-    static int Setup(string arguments, out string log)
+    internal static int Setup(string arguments, out string log)
     {
         string output, path = Path.Combine(Path.GetTempPath(), "FormulaPaste-install.log");
         File.Delete(path);
