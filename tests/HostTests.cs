@@ -28,8 +28,7 @@ public static class HostTests
     /// <summary>A fresh portable copy of the host stand-in, with the plug-in installed by Setup.</summary>
     internal static string InstalledSolver()
     {
-        string folder = Path.Combine(Path.GetTempPath(), "fp-solver-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
+        string folder = OcrTests.TempFolder();
         foreach (string file in Directory.GetFiles(Path.Combine(Out, "solver")))
             File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
         string log;

@@ -24,7 +24,7 @@ public static class OcrTests
         }
     }
 
-    static string TempFolder()
+    internal static string TempFolder()
     {
         return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "fp-ocr-" + Guid.NewGuid().ToString("N"))).FullName;
     }
