@@ -1,6 +1,10 @@
 // Tests of the plug-in's own reading of pasted, typed and recognized math (Formula, FormulaInput).
 using System;
+using System.Drawing;
+using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using FormulaPaste;
 using SMath.Manager;
@@ -76,6 +80,28 @@ public static class FormulaTests
         Assert.Equal(null, Formula.ImageCandidateKey(@"x^{2", false));
         Assert.Equal("a\r\n\r\nb|a\r\n\r\nc", string.Join("|", Formula.RankImageBlocks(new[] { new[] { new[] { "a" } }, new[] { new[] { "b", "c" } } }, false)));
         Assert.Equal("12 'kg */2", Postfix(Formula.ReadImage("12 кг", false).Single()));
+    }
+
+    public static void RuledTableImageBecomesMatrix()
+    {
+        // A 2 × 3 ruled table inside the review's 12-pixel padding, read by the worker path of RecognizeAsync.
+        string image = Path.Combine(OcrTests.TempFolder(), "table.png");
+        using (var bitmap = new Bitmap(324, 184))
+        {
+            using (Graphics graphics = Graphics.FromImage(bitmap))
+            {
+                graphics.Clear(Color.White);
+                foreach (int x in new[] { 12, 112, 212, 310 }) graphics.FillRectangle(Brushes.Black, x, 12, 2, 160);
+                foreach (int y in new[] { 12, 92, 170 }) graphics.FillRectangle(Brushes.Black, 12, y, 300, 2);
+                for (int cell = 0; cell < 6; cell++)
+                    graphics.DrawString((cell + 1).ToString(), new Font(FontFamily.GenericSansSerif, 24), Brushes.Black, 40 + 100 * (cell % 3), 30 + 80 * (cell / 3));
+            }
+            bitmap.Save(image);
+        }
+        var worker = typeof(ImageReview).GetMethod("RunWorkerWithTable", BindingFlags.NonPublic | BindingFlags.Static);
+        var blocks = (string[][][])worker.Invoke(null, new object[] { image, false, false, CancellationToken.None });
+        Assert.True(ImageReview.IsTableResult(blocks), string.Join("|", blocks.SelectMany(block => block.SelectMany(rank => rank))));
+        Assert.True(Postfix(Formula.ReadImage(blocks[0][0][0], false).Single()).EndsWith(" 2 3 mat/8"), blocks[0][0][0]);
     }
 
     public static void TypedFormulaInDialog()

@@ -1232,10 +1232,12 @@ namespace FormulaPaste {
             int sampleCount = Math.Min(96, lineLength);
             int[] counts = new int[count];
             byte[] row = new byte[content.Width * 4];
-            // LockBits on content makes Scan0 the content's top-left pixel, so the row offsets
-            // below are relative to content.
-            BitmapData data = bitmap.LockBits(content, ImageLockMode.ReadOnly,
-                PixelFormat.Format32bppArgb);
+            // The whole bitmap is locked, because libgdiplus writes a locked sub-rectangle back at
+            // the origin; origin is content's top-left pixel, so the row offsets below are
+            // relative to content.
+            BitmapData data = bitmap.LockBits(new Rectangle(Point.Empty, bitmap.Size),
+                ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+            IntPtr origin = IntPtr.Add(data.Scan0, content.Top * data.Stride + content.Left * 4);
             try {
                 if (vertical) {
                     // Count one vertical divider per row sample. A crude table has no lines at
@@ -1245,7 +1247,7 @@ namespace FormulaPaste {
                         // Samples the centres of sampleCount equal slices. For 300 rows and 96
                         // samples, sample 0 reads row 1 and sample 95 reads row 298.
                         int y = (2 * sample + 1) * lineLength / (2 * sampleCount);
-                        Marshal.Copy(IntPtr.Add(data.Scan0, y * data.Stride), row, 0, row.Length);
+                        Marshal.Copy(IntPtr.Add(origin, y * data.Stride), row, 0, row.Length);
                         for (int x = 0; x < count; x++)
                             if (DarkGridPixel(row, 4 * x)) counts[x]++;
                     }
@@ -1256,7 +1258,7 @@ namespace FormulaPaste {
                         offsets[sample] = 4 * ((2 * sample + 1) * lineLength / (2 * sampleCount));
                     for (int x = 0; x < count; x++) {
                         if ((x & 31) == 0) token.ThrowIfCancellationRequested();
-                        Marshal.Copy(IntPtr.Add(data.Scan0, x * data.Stride), row, 0, row.Length);
+                        Marshal.Copy(IntPtr.Add(origin, x * data.Stride), row, 0, row.Length);
                         int hits = 0;
                         for (int sample = 0; sample < sampleCount; sample++)
                             if (DarkGridPixel(row, offsets[sample])) hits++;
@@ -1547,12 +1549,13 @@ namespace FormulaPaste {
             // top and bottom start inverted, so a bitmap without ink ends with bottom - top
             // negative.
             int left = 0, right = content.Width - 1, top = content.Height, bottom = -1;
-            BitmapData data = bitmap.LockBits(content, ImageLockMode.ReadOnly,
-                PixelFormat.Format32bppArgb);
+            BitmapData data = bitmap.LockBits(new Rectangle(Point.Empty, bitmap.Size),
+                ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+            IntPtr origin = IntPtr.Add(data.Scan0, content.Top * data.Stride + content.Left * 4);
             try {
                 for (int y = 0; y < content.Height; y++) {
                     if ((y & 31) == 0) token.ThrowIfCancellationRequested();
-                    Marshal.Copy(IntPtr.Add(data.Scan0, y * data.Stride), row, 0, row.Length);
+                    Marshal.Copy(IntPtr.Add(origin, y * data.Stride), row, 0, row.Length);
                     int count = 0;
                     for (int x = 0, offset = 0; x < content.Width; x++, offset += 4)
                         if (row[offset + 3] > 220 && row[offset] + row[offset + 1]
