@@ -337,13 +337,13 @@ internal static class FormulaLayout
             .Where(line => line.Length > 0).ToArray();
         if (lines.Length <= 1)
             return input;
-        // A first line starting with { or with the ⎧ piece suggests a system. The first input
+        // A first line starting with { or with the ⎧ piece suggests a system. The first non-blank
         // character and any trailing } are removed, and the ⎪ ⎨ ⎩ pieces are trimmed from each
         // line.
         if (lines[0].StartsWith("{", StringComparison.Ordinal) || lines[0][0] == 0x23A7)
         {
             var rows = Regex.Split(
-                    input.Substring(1).Trim().TrimEnd('}'), @"\r\n?|\n")
+                    input.TrimStart().Substring(1).Trim().TrimEnd('}'), @"\r\n?|\n")
                 .Select(line => line.Trim().TrimStart('⎪', '⎨', '⎩').Trim())
                 .Where(line => line.Length > 0)
                 .Select(line => new[] { line })
