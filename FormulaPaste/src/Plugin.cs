@@ -559,7 +559,7 @@ namespace FormulaPaste
                 // terms; such regions also get Professional optimization and are passed to
                 // QueueInsertionEvaluation.
                 if (formula.Evaluate)
-                    terms = terms.Concat(new[] { new Term("#", TermType.SIGN, 0), new Term("=", TermType.OPERATOR, 2) }).ToArray();
+                    terms = terms.Concat(new[] { new Term("#", TermType.Operand, 0), new Term("=", TermType.Operator, 2) }).ToArray();
                 var region = new MathRegion(args.SessionProfile) { Terms = terms, Location = new Point(0, y) };
                 if (formula.Evaluate)
                     region.Optimization = OptimizationType.Professional;

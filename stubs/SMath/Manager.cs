@@ -53,7 +53,7 @@ namespace SMath.Manager
         public Language CurrentLanguage { get; set; } = new Language("eng");
     }
 
-    public enum TermType { Operand, Operator, Function, SIGN, OPERATOR }
+    public enum TermType { Operand, Operator, Function }
 
     public class Term
     {
