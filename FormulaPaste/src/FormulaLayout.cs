@@ -104,18 +104,18 @@ internal static class FormulaLayout
             int position = start;
             // Starts at 1 because FontCommand already consumed the opening brace; escaped \{ and
             // \} are skipped so they do not change the count.
-            int depth2 = 1;
-            for (; position < input.Length && depth2 > 0; )
+            int braceDepth = 1;
+            for (; position < input.Length && braceDepth > 0; )
             {
                 char item = input[position++];
                 if (item == '\\' && position < input.Length && (input[position] == '{' || input[position] == '}'))
                 { position++; continue; }
-                if (item == '{') depth2++;
-                else if (item == '}') depth2--;
+                if (item == '{') braceDepth++;
+                else if (item == '}') braceDepth--;
             }
             // An unclosed group ends the loop, and everything from the last consumed position is
             // appended unchanged.
-            if (depth2 > 0) break;
+            if (braceDepth > 0) break;
             string body = input.Substring(start, position - start - 1);
             result.Append(input, consumed, match.Index - consumed);
             string text = Regex.Replace(body, @"\s+", "");
@@ -193,7 +193,7 @@ internal static class FormulaLayout
             while (paired > consumed && char.IsWhiteSpace(input[paired - 1])) paired--;
             // The ⦃ marker means \left\{ opened this environment. This makes the block a system
             // and widens the replaced range to take in the marker.
-            bool pairedByWordBreak = paired > consumed && input[paired - 1] == '⦃';
+            bool pairedByBrace = paired > consumed && input[paired - 1] == '⦃';
             var nesting = new Stack<string>();
             nesting.Push(name);
             // The loop stops on the \end that empties the stack, leaving component at the matching
@@ -217,12 +217,12 @@ internal static class FormulaLayout
 
             string baseName = name.TrimEnd('*');
             int replacementEnd = component.Index + component.Length;
-            int consumedStart = pairedByWordBreak ? paired - 1 : opening.Index;
+            int consumedStart = pairedByBrace ? paired - 1 : opening.Index;
             bool splitMatrix = false;
             // Bare bars around array, matrix or smallmatrix mark a determinant. A bar must be
             // found both at the end of the preceding text and at the start of the following text
             // before the range is widened over them.
-            if (!pairedByWordBreak && (baseName == "array" || baseName == "matrix" || baseName == "smallmatrix"))
+            if (!pairedByBrace && (baseName == "array" || baseName == "matrix" || baseName == "smallmatrix"))
             {
                 var left = LeftDeterminantBar.Match(input.Substring(consumed, consumedStart - consumed));
                 var right = RightDeterminantBar.Match(input.Substring(replacementEnd));
@@ -261,7 +261,7 @@ internal static class FormulaLayout
             // For example, \begin{array}{l} x=1 \\ y=2 \end{array} with nothing before it has rows
             // that are all equations, so it gives "x=1", RowBreak, "y=2". The same block placed
             // after ( gives a 2×1 mat table.
-            if (pairedByWordBreak || baseName == "cases" || baseName == "dcases")
+            if (pairedByBrace || baseName == "cases" || baseName == "dcases")
                 replacement = Table(rows, system: true);
             else if (IsAlignment(baseName) ||
                 (!bracketed && (baseName == "array" || baseName == "matrix") && rows.All(IsEquationRow)) ||
@@ -290,7 +290,7 @@ internal static class FormulaLayout
             consumed = replacementEnd;
             // After a brace system, a ⦄ that follows after whitespace is the matching \right\}, so
             // it is consumed rather than left as a stray }.
-            if (pairedByWordBreak)
+            if (pairedByBrace)
             {
                 int marker = consumed;
                 while (marker < input.Length && char.IsWhiteSpace(input[marker])) marker++;
@@ -340,7 +340,7 @@ internal static class FormulaLayout
         // A first line starting with { or with the ⎧ piece suggests a system. The first non-blank
         // character and any trailing } are removed, and the ⎪ ⎨ ⎩ pieces are trimmed from each
         // line.
-        if (lines[0].StartsWith("{", StringComparison.Ordinal) || lines[0][0] == 0x23A7)
+        if (lines[0].StartsWith("{", StringComparison.Ordinal) || lines[0][0] == '⎧')
         {
             var rows = Regex.Split(
                     input.TrimStart().Substring(1).Trim().TrimEnd('}'), @"\r\n?|\n")
@@ -378,7 +378,7 @@ internal static class FormulaLayout
                 result.Append(grouping > 0 ||
                               "+-−–±∓*/×÷^,:;".IndexOf(result[result.Length - 1]) >= 0
                     ? ' '
-                    : '\u001E');
+                    : RowBreak);
             result.Append(line);
             // The bracket count runs across all lines without being reset, so unmatched closers
             // can drive it negative.
