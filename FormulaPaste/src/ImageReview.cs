@@ -384,13 +384,11 @@ namespace FormulaPaste {
                 output.Save(file, ImageFormat.Png);
                 }
                 // split and thorough were read on the UI thread. The worker thread gets only these
-                // values, the file path and the token.
-                Func<string[][][]> work = () => RunWorkerWithTable(file, split, thorough,
-                    generation.Token);
-                // The snapshot is taken after any clearing above, so text typed while the worker
-                // runs counts as a user edit.
+                // values, the file path and the token. The snapshot is taken after any clearing
+                // above, so text typed while the worker runs counts as a user edit.
                 RememberReviewText();
-                string[][][] blocks = await Task.Run(work);
+                string[][][] blocks = await Task.Run(() => RunWorkerWithTable(file, split, thorough,
+                    generation.Token));
                 // The await resumes on the UI thread. A closed form or cancelled generation
                 // discards the result, and finally still deletes the file and clears pending.
                 if (IsDisposed || generation.IsCancellationRequested) return;
@@ -401,9 +399,8 @@ namespace FormulaPaste {
                     status.Text = UiLanguage.Select(
                         "\u0423\u0442\u043e\u0447\u043d\u044f\u0435\u043c \u0440\u0430\u0441\u043f\u043e\u0437\u043d\u0430\u0432\u0430\u043d\u0438\u0435: \u043f\u0435\u0440\u0432\u044b\u0439 \u0440\u0435\u0437\u0443\u043b\u044c\u0442\u0430\u0442 \u043d\u0435 \u0443\u0434\u0430\u043b\u043e\u0441\u044c \u0440\u0430\u0437\u043e\u0431\u0440\u0430\u0442\u044c.",
                         "Refining recognition. The first result could not be parsed.");
-                    Func<string[][][]> retry = () => RunWorkerWithTable(file, split, true,
-                        generation.Token);
-                    blocks = await Task.Run(retry);
+                    blocks = await Task.Run(() => RunWorkerWithTable(file, split, true,
+                        generation.Token));
                     if (IsDisposed || generation.IsCancellationRequested) return;
                 }
                 // User edits win over the new result; otherwise the ranked alternatives replace
@@ -522,8 +519,7 @@ namespace FormulaPaste {
             CancellationToken cancellation, bool use64) {
             // The x64 build sits directly in the ocr folder beside the assembly that holds Plugin;
             // the x86 build sits in its x86 subfolder.
-            string assemblyLocation = typeof(Plugin).Assembly.Location;
-            string directory = Path.Combine(Path.GetDirectoryName(assemblyLocation), "ocr");
+            string directory = Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "ocr");
             string worker = Path.Combine(directory, use64
                 ? "RecognizeFormula.exe"
                 : Path.Combine("x86", "RecognizeFormula.exe"));
@@ -762,12 +758,12 @@ namespace FormulaPaste {
         private static string WorkerExitMessage(int code) {
             // X8 formats the 32-bit pattern, so a negative exit code prints as eight hex digits.
             // Exit code 1 gives FP-OCR: 0x00000001.
-            string code32 = "0x" + code.ToString("X8", CultureInfo.InvariantCulture);
+            string hexCode = "0x" + code.ToString("X8", CultureInfo.InvariantCulture);
             uint status = unchecked((uint)code);
             if (status == 0xC000001D || status == 0xC000007B || status == 0xC000012F
                 || status == 0xC0000135 || status == 0xC0000139 || status == 0xC0000142)
-                return "FP-CRT: RecognizeFormula.exe (" + code32 + ")";
-            return "FP-OCR: " + code32;
+                return "FP-CRT: RecognizeFormula.exe (" + hexCode + ")";
+            return "FP-OCR: " + hexCode;
         }
 
         private static void ApplyReviewPresentation(Form dialog, TextBox editor,
@@ -1036,7 +1032,7 @@ namespace FormulaPaste {
         /// returned only if it qualifies, else 0.
         /// </summary>
         static int EdgeBandHeight(Bitmap bitmap, int outside, int direction) {
-            int content = 0, white = 0, contentRows = 0, whiteRows = 0;
+            int lightRun = 0, whiteRun = 0, darkRows = 0, blackRows = 0;
             // Minimum height for a band that is mostly but not fully dark: 6 rows, or height / 80
             // for tall images, for example 15 for 1200 rows.
             int thickness = Math.Max(6, bitmap.Height / 80);
@@ -1051,22 +1047,22 @@ namespace FormulaPaste {
                 }
                 // An edge row that is not mostly dark has no band.
                 if (distance == 0 && black < 25) return 0;
-                if (black >= 25) contentRows++;
-                // whiteRows counts rows whose samples are all dark, content counts consecutive
-                // mostly light rows, and white counts consecutive rows whose samples are all
+                if (black >= 25) darkRows++;
+                // blackRows counts rows whose samples are all dark, lightRun counts consecutive
+                // mostly light rows, and whiteRun counts consecutive rows whose samples are all
                 // light.
-                if (black == 32) whiteRows++;
-                content = light >= 25 ? content + 1 : 0;
-                white = light == 32 ? white + 1 : 0;
-                if (content == 4) {
-                    int height = distance - content + 1;
+                if (black == 32) blackRows++;
+                lightRun = light >= 25 ? lightRun + 1 : 0;
+                whiteRun = light == 32 ? whiteRun + 1 : 0;
+                if (lightRun == 4) {
+                    int height = distance - lightRun + 1;
                     // Either a fully dark band or a real border-to-background transition
                     // can be trimmed. A formula gradually reaching the edge is not one.
-                    bool exact = height > 0 && whiteRows == height && white == content;
+                    bool exact = height > 0 && blackRows == height && whiteRun == lightRun;
                     // Example: on a 1200-row image with thickness 15, a 16-row band with 12 mostly
                     // dark rows passes, because 12 >= 16 * 3 / 4.
                     bool multiple = height >= thickness
-                        && contentRows >= height * 3 / 4;
+                        && darkRows >= height * 3 / 4;
                     return exact || multiple ? height : 0;
                 }
             }
@@ -1271,16 +1267,16 @@ namespace FormulaPaste {
             // Runs wider than gap, which is max(8, count / 24), are treated as ink or fills rather
             // than lines and are dropped.
             int gap = Math.Max(8, count / 24);
-            int one = -1;
+            int runStart = -1;
             // i runs one past the end so that a run touching the last index is closed too.
             for (int i = 0; i <= count; i++) {
                 // With 96 samples the threshold is 77 dark hits, because 77 * 5 = 385 >= 384 while
                 // 76 * 5 = 380 is not.
                 if (i < count && counts[i] * 5 >= sampleCount * 4) {
-                    if (one < 0) one = i;
-                } else if (one >= 0) {
-                    if (i - one <= gap) result.Add(new Point(start + one, start + i));
-                    one = -1;
+                    if (runStart < 0) runStart = i;
+                } else if (runStart >= 0) {
+                    if (i - runStart <= gap) result.Add(new Point(start + runStart, start + i));
+                    runStart = -1;
                 }
             }
             return result;
@@ -1305,8 +1301,8 @@ namespace FormulaPaste {
             // (112,150) is appended.
             int missing = Math.Max(12, pitch * 2 / 5);
             if (bands[0].X - from >= missing) result.Insert(0, new Point(from, bands[0].X));
-            int part = bands[bands.Count - 1].Y;
-            if (until - part >= missing) result.Add(new Point(part, until));
+            int lastEnd = bands[bands.Count - 1].Y;
+            if (until - lastEnd >= missing) result.Add(new Point(lastEnd, until));
             return result;
         }
         /// <summary>
@@ -1515,18 +1511,18 @@ namespace FormulaPaste {
             CancellationToken token) {
             Stopwatch timer = Stopwatch.StartNew();
             bool gridReached = false;
-            List<Point> columns, localRows;
+            List<Point> columns, rowBands;
             try {
                 // Horizontal lines are searched only when at least two vertical ones were found,
                 // which saves the second scan on images that are not tables.
                 columns = FindGridBands(bitmap, bounds, true, token);
-                localRows = columns.Count < 2 ? null
+                rowBands = columns.Count < 2 ? null
                     : FindGridBands(bitmap, bounds, false, token);
                 gridReached = true;
             } finally { TraceOcr(timer, "grid", gridReached); }
-            if (localRows == null || localRows.Count < 2) return null;
+            if (rowBands == null || rowBands.Count < 2) return null;
             columns = GridSpans(columns, bounds.Left, bounds.Right);
-            List<Point> rows = GridSpans(localRows, bounds.Top, bounds.Bottom);
+            List<Point> rows = GridSpans(rowBands, bounds.Top, bounds.Bottom);
             // At least a 2×2 grid of cells is required.
             if (columns.Count < 2 || rows.Count < 2) return null;
             return RecognizeTable(bitmap, columns, rows, thorough, token);
@@ -1579,8 +1575,7 @@ namespace FormulaPaste {
         private static void CheckOcrPack() {
             // Checked before any image work; a failure is reported as a code rather than a
             // sentence.
-            string assemblyLocation = Assembly.GetExecutingAssembly().Location;
-            string directory = Path.GetDirectoryName(assemblyLocation);
+            string directory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             if (!Directory.Exists(Path.Combine(directory, "ocr")))
                 throw new InvalidOperationException("FP-OCR-PACK-MISSING");
         }
