@@ -142,8 +142,8 @@ namespace FormulaPaste {
                 })) throw new ArgumentException("Укажите путь к изображению.");
 
                 // Model folders are looked up relative to the parent of the executable's folder.
-                string machine = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ".."));
-                Frame[] frames = Recognize(machine, args[0], args.Contains("--whole"),
+                string modelRoot = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ".."));
+                Frame[] frames = Recognize(modelRoot, args[0], args.Contains("--whole"),
                     args.Contains("--thorough"));
                 string[][][] results = frames.Select(delegate(Frame frame) { return frame.Results(); }).ToArray();
                 object answer = results.Length == 1 ? (object)results[0] : new { Blocks = results };
@@ -302,12 +302,8 @@ namespace FormulaPaste {
                         // current model first waits for the other task, so frame.Previous is
                         // complete before it is compared.
                         if (!thorough) {
-                            Frame doneFrame = frame;
-                            List<Guess> doneGuesses = guesses;
-                            bool doneCurrent = current;
-                            bool doneBatch = frames.Length > 1;
                             WaitForPreviousModel(current);
-                            if (!NeedsAlternative(doneFrame, doneGuesses, doneCurrent, doneBatch)) continue;
+                            if (!NeedsAlternative(frame, guesses, current, frames.Length > 1)) continue;
                         }
                         // Fast mode tries one more view; thorough mode tries every view except the
                         // primary one.
@@ -368,22 +364,21 @@ namespace FormulaPaste {
                     using (var outputs = decoder.Run(SetDecoderTokens(inputs, input))) {
                         var logits = outputs.First().AsTensor<float>();
                         int width = (int)logits.Length;
-                        const int offset = 0;
                         // Candidates are the end token and ids 5 and up, so ids 0, 1, 3 and 4 are
                         // never chosen. Ties keep the lower id, and the end token wins over equal
                         // values.
                         int next = EndToken;
-                        float max = logits.GetValue(offset + next);
+                        float max = logits.GetValue(next);
                         for (int index = 5; index < width; index++) {
-                            float value = logits.GetValue(offset + index);
+                            float value = logits.GetValue(index);
                             if (value > max) { next = index; max = value; }
                         }
                         // Log-sum-exp over the same candidates, shifted by max so that no
                         // exponential exceeds 1. Subtracting its log adds the chosen token's
                         // log-probability, which is at most 0.
-                        double normalizer = Math.Exp(logits.GetValue(offset + EndToken) - max);
+                        double normalizer = Math.Exp(logits.GetValue(EndToken) - max);
                         for (int index = 5; index < width; index++)
-                            normalizer += Math.Exp(logits.GetValue(offset + index) - max);
+                            normalizer += Math.Exp(logits.GetValue(index) - max);
                         score -= Math.Log(normalizer);
                         if (next == EndToken) {
                             if (step == 0) return null;
@@ -698,7 +693,7 @@ namespace FormulaPaste {
         /// </summary>
         private static Dictionary<long, string> Vocabulary(string tokenizer) {
             var reader = new JavaScriptSerializer();
-            var root = (Dictionary<string, object>)reader.Deserialize<Dictionary<string, object>>(
+            var root = reader.Deserialize<Dictionary<string, object>>(
                 File.ReadAllText(tokenizer, Encoding.UTF8));
             var model = (Dictionary<string, object>)root["model"];
             var vocabulary = (Dictionary<string, object>)model["vocab"];
@@ -714,18 +709,18 @@ namespace FormulaPaste {
         /// char 288. A character outside this table throws KeyNotFoundException.
         /// </summary>
         private static string Decode(Dictionary<long, string> byId, IEnumerable<long> tokens) {
-            var byte64 = new Dictionary<char, byte>();
+            var byteOf = new Dictionary<char, byte>();
             int extra = 256;
             for (int value = 0; value < 256; value++) {
                 bool printable = (value >= 33 && value <= 126) || (value >= 161 && value <= 172) || value >= 174;
-                byte64.Add((char)(printable ? value : extra++), (byte)value);
+                byteOf.Add((char)(printable ? value : extra++), (byte)value);
             }
             var bytes = new List<byte>();
             foreach (long id in tokens) {
                 if (id < 5) continue; // Ids below 5 are special tokens, not formula text.
                 string piece;
                 if (!byId.TryGetValue(id, out piece)) throw new FormatException("Модель вернула неизвестный символ.");
-                foreach (char letter in piece) bytes.Add(byte64[letter]);
+                foreach (char letter in piece) bytes.Add(byteOf[letter]);
             }
             return Utf8.GetString(bytes.ToArray()).Trim();
         }
