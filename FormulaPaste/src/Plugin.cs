@@ -114,7 +114,7 @@ namespace FormulaPaste
             // is thrown when the owner's handle is gone, is ignored.
             if (owner != null && !owner.IsDisposed && owner.InvokeRequired)
             {
-                try { owner.BeginInvoke((Delegate)(Action)item.Dispose); }
+                try { owner.BeginInvoke((Action)item.Dispose); }
                 catch (InvalidOperationException) { }
             }
             else

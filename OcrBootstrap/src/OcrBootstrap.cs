@@ -99,14 +99,14 @@ internal static class OcrBootstrap
 
             // 32768 characters is enough for an extended-length path. A return value equal to the
             // capacity means the path was truncated, which the next check rejects.
-            var sink = new StringBuilder(32768);
-            uint length = GetModuleFileName(handle, sink, (uint)sink.Capacity);
+            var modulePath = new StringBuilder(32768);
+            uint length = GetModuleFileName(handle, modulePath, (uint)modulePath.Capacity);
             // Compares the loaded module's actual file with the expected one, ignoring case. A
             // module resolved from another location is reported as "PATH".
             if (length == 0 ||
-                length >= sink.Capacity ||
+                length >= modulePath.Capacity ||
                 !string.Equals(
-                    Path.GetFullPath(sink.ToString()),
+                    Path.GetFullPath(modulePath.ToString()),
                     Path.GetFullPath(path),
                     StringComparison.OrdinalIgnoreCase))
             {
